@@ -7,7 +7,6 @@ using Renrelia.Hostpanel.Plugins.CheckoutCom.Infrastructure.Configuration;
 using Hostpanel.Sdk.Base;
 using Hostpanel.Sdk.Plugins.Endpoints;
 using Hostpanel.Sdk.Plugins.Enums;
-using Hostpanel.Sdk.Plugins.Lifecycle;
 using Hostpanel.Sdk.Plugins.Payment;
 using Hostpanel.Sdk.Plugins.Store;
 using Hostpanel.Sdk.Plugins.StoredCredentials;

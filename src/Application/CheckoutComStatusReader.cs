@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Hostpanel.Sdk.Plugins.Enums;
@@ -128,7 +129,7 @@ internal sealed class CheckoutComStatusReader
                 && (d.PaymentId == null || string.Equals(d.PaymentId, paymentId, StringComparison.Ordinal)));
         }
         catch (CheckoutComApiException ex)
-            when (ex.Kind is CheckoutComErrorKind.Unauthorized or CheckoutComErrorKind.Forbidden)
+            when (ex.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             _logger.LogWarning(
                 "Checkout.com refused to list the disputes of payment {PaymentId}, so a charge-back is not checked",

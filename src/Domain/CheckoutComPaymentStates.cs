@@ -19,6 +19,6 @@ internal static class CheckoutComPaymentStates
     public static bool IsDeclined(CheckoutComPaymentStatus status) =>
         status is CheckoutComPaymentStatus.Voided
             or CheckoutComPaymentStatus.Expired
-            or CheckoutComPaymentStatus.Failed
-            or CheckoutComPaymentStatus.Cancelled;
+            or CheckoutComPaymentStatus.Declined
+            or CheckoutComPaymentStatus.Canceled;
 }

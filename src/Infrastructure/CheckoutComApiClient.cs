@@ -282,7 +282,7 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
             SuccessUrl: returnUrl,
             FailureUrl: returnUrl,
             PaymentType: "Unscheduled",
-            StoreForFutureUse: true,
+            MerchantInitiated: true,
             Capture: true);
 
         // The key goes out twice: as the reference in the body and as the idempotency header.

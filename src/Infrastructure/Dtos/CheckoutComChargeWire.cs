@@ -10,13 +10,13 @@ internal sealed record CheckoutComChargeWire(
     [property: JsonPropertyName("_links")] CheckoutComPaymentPageLinksWire? Links = null)
 {
     /// <summary>
-    /// A missing "approved" field counts as not approved. PaymentPageUrl is null unless both
+    /// A missing "approved" field counts as not approved. RedirectUrl is null unless both
     /// "_links" and its redirect entry are present.
     /// </summary>
     public CheckoutComCharge ToDomain() =>
         new(
-            Id: this.Id,
+            PaymentId: this.Id,
             Approved: this.Approved ?? false,
             Status: this.Status,
-            PaymentPageUrl: this.Links?.Redirect?.Href);
+            RedirectUrl: this.Links?.Redirect?.Href);
 }
