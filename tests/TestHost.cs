@@ -6,7 +6,6 @@ using Hostpanel.Sdk.Plugins.Store;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Renrelia.Hostpanel.Plugins.CheckoutCom.Application;
-using Renrelia.Hostpanel.Plugins.CheckoutCom.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.CheckoutCom.Tests;
 
