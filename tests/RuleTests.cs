@@ -85,6 +85,20 @@ public sealed class StatusRuleTests
         Assert.Equal(GatewayPaymentState.Paid, (await refusing.Gateway.GetStatusAsync(page, default)).State);
     }
 
+    [Theory]
+    [InlineData("Declined")]
+    [InlineData("Canceled")]
+    public async Task ADeclinedOrCanceledPayment_IsFailed(string word)
+    {
+        var host = new TestHost();
+        var declining = new TestHost(checkoutCom: new FixedAnswer(
+            HttpStatusCode.OK, $$"""{"id":"pay_0001","status":"{{word}}"}""", "/payments", host.CheckoutCom));
+        var page = (await declining.OpenAsync("ORD-1")).PaymentId;
+        host.CheckoutCom.PayPage(page);
+
+        Assert.Equal(new GatewayPaymentStatus(GatewayPaymentState.Failed, null, word), await declining.Gateway.GetStatusAsync(page, default));
+    }
+
     [Fact]
     public async Task AnAnswerForAnotherPage_IsPending()
     {
