@@ -30,7 +30,7 @@ internal sealed class CheckoutComSettings
     public CheckoutComMode Mode()
     {
         // An unset mode gives sandbox, so production is used only when it is set explicitly.
-        var configured = Optional("mode");
+        var configured = Optional(CheckoutComConfigKeys.Mode);
         if (configured is null)
         {
             return CheckoutComMode.Sandbox;
@@ -39,7 +39,7 @@ internal sealed class CheckoutComSettings
         // A mode that is set but not recognised throws rather than falling back to sandbox.
         return CheckoutComModes.TryParse(configured, out var mode)
             ? mode
-            : throw Invalid("mode", "must be 'sandbox' or 'production'");
+            : throw Invalid(CheckoutComConfigKeys.Mode, "must be 'sandbox' or 'production'");
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ internal sealed class CheckoutComSettings
     public string CurrencyAlpha()
     {
         // Not checked here; only Currency() rejects a code that FromAlpha does not know.
-        return Optional("currency") ?? DefaultCurrency;
+        return Optional(CheckoutComConfigKeys.Currency) ?? DefaultCurrency;
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ internal sealed class CheckoutComSettings
     {
         var configured = CurrencyAlpha();
         return CheckoutComCurrencies.FromAlpha(configured)
-               ?? throw Invalid("currency", "must name a currency this plugin charges in");
+               ?? throw Invalid(CheckoutComConfigKeys.Currency, "must name a currency this plugin charges in");
     }
 
     /// <summary>
@@ -105,8 +105,8 @@ internal sealed class CheckoutComSettings
     {
         var setting = mode switch
         {
-            CheckoutComMode.Sandbox => "sandbox_webhook_secret",
-            CheckoutComMode.Production => "production_webhook_secret",
+            CheckoutComMode.Sandbox => CheckoutComConfigKeys.SandboxWebhookSecret,
+            CheckoutComMode.Production => CheckoutComConfigKeys.ProductionWebhookSecret,
             _ => throw CheckoutComModes.Undefined(mode)
         };
 
@@ -137,29 +137,29 @@ internal sealed class CheckoutComSettings
     /// <exception cref="InvalidOperationException">If a required setting is missing or a value does not parse.</exception>
     public CheckoutComPageSettings PageSettings()
     {
-        var billingCountry = Optional("billing_country");
+        var billingCountry = Optional(CheckoutComConfigKeys.BillingCountry);
         // Unlike the other settings, the billing country has no default.
         if (billingCountry is null)
         {
-            throw Required("billing_country");
+            throw Required(CheckoutComConfigKeys.BillingCountry);
         }
 
         if (!CheckoutComCountries.IsAlpha2(billingCountry))
         {
-            throw Invalid("billing_country", "must be a two letter country code");
+            throw Invalid(CheckoutComConfigKeys.BillingCountry, "must be a two letter country code");
         }
 
-        var processingChannel = Optional("processing_channel_id");
+        var processingChannel = Optional(CheckoutComConfigKeys.ProcessingChannelId);
         if (processingChannel is not null && !CheckoutComProcessingChannels.IsValid(processingChannel))
         {
-            throw Invalid("processing_channel_id", "must be a processing channel id starting with 'pc_'");
+            throw Invalid(CheckoutComConfigKeys.ProcessingChannelId, "must be a processing channel id starting with 'pc_'");
         }
 
         return new CheckoutComPageSettings(
             billingCountry.ToUpperInvariant(),
             processingChannel,
-            PaymentMethods("allowed_payment_methods"),
-            PaymentMethods("disabled_payment_methods"));
+            PaymentMethods(CheckoutComConfigKeys.AllowedPaymentMethods),
+            PaymentMethods(CheckoutComConfigKeys.DisabledPaymentMethods));
     }
 
     private IReadOnlyList<string>? PaymentMethods(string setting)
@@ -178,8 +178,8 @@ internal sealed class CheckoutComSettings
     {
         return mode switch
         {
-            CheckoutComMode.Sandbox => "sandbox_secret_key",
-            CheckoutComMode.Production => "production_secret_key",
+            CheckoutComMode.Sandbox => CheckoutComConfigKeys.SandboxSecretKey,
+            CheckoutComMode.Production => CheckoutComConfigKeys.ProductionSecretKey,
             _ => throw CheckoutComModes.Undefined(mode)
         };
     }
@@ -191,8 +191,8 @@ internal sealed class CheckoutComSettings
     {
         return mode switch
         {
-            CheckoutComMode.Sandbox => "sandbox_account_prefix",
-            CheckoutComMode.Production => "production_account_prefix",
+            CheckoutComMode.Sandbox => CheckoutComConfigKeys.SandboxAccountPrefix,
+            CheckoutComMode.Production => CheckoutComConfigKeys.ProductionAccountPrefix,
             _ => throw CheckoutComModes.Undefined(mode)
         };
     }
