@@ -88,22 +88,21 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
             CheckoutComPaymentPageRequestWire.For(instruction, currency, settings));
         string response = await SendAsync(
             HttpMethod.Post, CheckoutComEndpoints.HostedPayments,
-            "create payment page", body, idempotencyKey: null, ct);
+            CheckoutComOperations.CreatePaymentPage, body, idempotencyKey: null, ct);
 
-        return Read<CheckoutComPaymentPageWire>(response, "create payment page").ToDomain();
+        return Read<CheckoutComPaymentPageWire>(response, CheckoutComOperations.CreatePaymentPage).ToDomain();
     }
 
     /// <inheritdoc />
     public async Task<CheckoutComPaymentPage?> GetPaymentPageAsync(string pageId, CancellationToken ct)
     {
-        const string operation = "get payment page";
         string path = CheckoutComEndpoints.HostedPayment(pageId);
         try
         {
             string response = await SendAsync(
-                HttpMethod.Get, path, operation, body: null, idempotencyKey: null, ct);
+                HttpMethod.Get, path, CheckoutComOperations.GetPaymentPage, body: null, idempotencyKey: null, ct);
 
-            return Read<CheckoutComPaymentPageWire>(response, operation).ToDomain();
+            return Read<CheckoutComPaymentPageWire>(response, CheckoutComOperations.GetPaymentPage).ToDomain();
         }
         catch (CheckoutComApiException failure) when (failure.Kind == CheckoutComFailureKind.NotFound)
         {
@@ -117,26 +116,22 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
     public async Task<CheckoutComPayment> GetPaymentAsync(
         string paymentId, CancellationToken ct)
     {
-        const string operation = "get payment";
-
         string response = await SendAsync(
-            HttpMethod.Get, CheckoutComEndpoints.Payment(paymentId), operation,
+            HttpMethod.Get, CheckoutComEndpoints.Payment(paymentId), CheckoutComOperations.GetPayment,
             body: null, idempotencyKey: null, ct);
 
-        return Read<CheckoutComPaymentWire>(response, operation).ToDomain();
+        return Read<CheckoutComPaymentWire>(response, CheckoutComOperations.GetPayment).ToDomain();
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<CheckoutComAction>> ListActionsAsync(
         string paymentId, CancellationToken ct)
     {
-        const string operation = "list actions";
-
         string response = await SendAsync(
-            HttpMethod.Get, CheckoutComEndpoints.Actions(paymentId), operation,
+            HttpMethod.Get, CheckoutComEndpoints.Actions(paymentId), CheckoutComOperations.ListActions,
             body: null, idempotencyKey: null, ct);
 
-        return Read<List<CheckoutComActionWire>>(response, operation)
+        return Read<List<CheckoutComActionWire>>(response, CheckoutComOperations.ListActions)
             .OfType<CheckoutComActionWire>()
             .Select(action => action.ToDomain())
             .ToList();
@@ -146,33 +141,29 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
     public async Task<CheckoutComRefund> CreateRefundAsync(
         string paymentId, long amountMinor, string requestId, CancellationToken ct)
     {
-        const string operation = "create refund";
-
         // The request id both names the write it carries and is the
         // idempotency key it is sent under, so the two cannot come apart.
         string body = JsonSerializer.Serialize(
             new CheckoutComRefundRequestWire(amountMinor, requestId));
 
         string response = await SendAsync(
-            HttpMethod.Post, CheckoutComEndpoints.Refunds(paymentId), operation,
+            HttpMethod.Post, CheckoutComEndpoints.Refunds(paymentId), CheckoutComOperations.CreateRefund,
             body, idempotencyKey: requestId, ct);
 
-        return Read<CheckoutComRefundWire>(response, operation).ToDomain();
+        return Read<CheckoutComRefundWire>(response, CheckoutComOperations.CreateRefund).ToDomain();
     }
 
     /// <inheritdoc />
     public async Task<CheckoutComVoid> CreateVoidAsync(
         string paymentId, string requestId, CancellationToken ct)
     {
-        const string operation = "create void";
-
         string body = JsonSerializer.Serialize(new CheckoutComVoidRequestWire(requestId));
 
         string response = await SendAsync(
-            HttpMethod.Post, CheckoutComEndpoints.Voids(paymentId), operation,
+            HttpMethod.Post, CheckoutComEndpoints.Voids(paymentId), CheckoutComOperations.CreateVoid,
             body, idempotencyKey: requestId, ct);
 
-        return Read<CheckoutComVoidWire>(response, operation).ToDomain();
+        return Read<CheckoutComVoidWire>(response, CheckoutComOperations.CreateVoid).ToDomain();
     }
 
     /// <inheritdoc />
@@ -184,48 +175,43 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
         CheckoutComPageSettings settings,
         CancellationToken ct)
     {
-        const string operation = "create payment page";
-
         var request = CheckoutComPaymentPageRequestWire.ForCardSave(
             customerId, reference, returnUrl, currency, settings);
 
         string response = await SendAsync(
-            HttpMethod.Post, CheckoutComEndpoints.HostedPayments, operation,
+            HttpMethod.Post, CheckoutComEndpoints.HostedPayments, CheckoutComOperations.CreatePaymentPage,
             JsonSerializer.Serialize(request), idempotencyKey: null, ct);
 
-        return Read<CheckoutComPaymentPageWire>(response, operation).ToDomain();
+        return Read<CheckoutComPaymentPageWire>(response, CheckoutComOperations.CreatePaymentPage).ToDomain();
     }
 
     /// <inheritdoc />
     public async Task<string> CreateCustomerAsync(
         string email, string name, string clientReference, CancellationToken ct)
     {
-        const string operation = "create customer";
-
         string body = JsonSerializer.Serialize(new CheckoutComCreateCustomerRequestWire(
             email,
             name,
             new CheckoutComClientMetadataWire(clientReference)));
 
         string response = await SendAsync(
-            HttpMethod.Post, CheckoutComEndpoints.Customers, operation,
+            HttpMethod.Post, CheckoutComEndpoints.Customers, CheckoutComOperations.CreateCustomer,
             body, idempotencyKey: null, ct);
 
         // Only the new customer's id is kept from the answer.
-        return Read<CheckoutComCreatedWire>(response, operation).Id;
+        return Read<CheckoutComCreatedWire>(response, CheckoutComOperations.CreateCustomer).Id;
     }
 
     /// <inheritdoc />
     public async Task<CheckoutComCustomer?> GetCustomerAsync(string customerId, CancellationToken ct)
     {
-        const string operation = "get customer";
         string path = CheckoutComEndpoints.Customer(customerId);
         try
         {
             string response = await SendAsync(
-                HttpMethod.Get, path, operation, body: null, idempotencyKey: null, ct);
+                HttpMethod.Get, path, CheckoutComOperations.GetCustomer, body: null, idempotencyKey: null, ct);
 
-            return Read<CheckoutComCustomerDetailsWire>(response, operation).ToDomain();
+            return Read<CheckoutComCustomerDetailsWire>(response, CheckoutComOperations.GetCustomer).ToDomain();
         }
         catch (CheckoutComApiException failure) when (failure.Kind == CheckoutComFailureKind.NotFound)
         {
@@ -245,7 +231,7 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
         // Checkout.com takes this as a partial update of the customer.
         await SendAsync(
             HttpMethod.Patch, CheckoutComEndpoints.Customer(customerId),
-            "set default instrument", body, idempotencyKey: null, ct);
+            CheckoutComOperations.SetDefaultInstrument, body, idempotencyKey: null, ct);
     }
 
     /// <inheritdoc />
@@ -253,7 +239,7 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
     {
         await SendAsync(
             HttpMethod.Delete, CheckoutComEndpoints.Instrument(instrumentId),
-            "delete instrument", body: null, idempotencyKey: null, ct);
+            CheckoutComOperations.DeleteInstrument, body: null, idempotencyKey: null, ct);
     }
 
     /// <inheritdoc />
@@ -268,8 +254,6 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
         string processingChannelId,
         CancellationToken ct)
     {
-        const string operation = "create charge";
-
         // The reference is the idempotency key, carried verbatim.
         CheckoutComChargeRequestWire request = new(
             Source: new CheckoutComStoredSourceWire(instrumentId, "id"),
@@ -287,25 +271,23 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
 
         // The key goes out twice: as the reference in the body and as the idempotency header.
         string response = await SendAsync(
-            HttpMethod.Post, CheckoutComEndpoints.Payments, operation,
+            HttpMethod.Post, CheckoutComEndpoints.Payments, CheckoutComOperations.CreateCharge,
             JsonSerializer.Serialize(request), idempotencyKey, ct);
 
-        return Read<CheckoutComChargeWire>(response, operation).ToDomain();
+        return Read<CheckoutComChargeWire>(response, CheckoutComOperations.CreateCharge).ToDomain();
     }
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<CheckoutComPayment>> FindPaymentsByReferenceAsync(
         string reference, CancellationToken ct)
     {
-        const string operation = "find payments by reference";
-
         string response = await SendAsync(
-            HttpMethod.Get, CheckoutComEndpoints.PaymentsByReference(reference), operation,
+            HttpMethod.Get, CheckoutComEndpoints.PaymentsByReference(reference), CheckoutComOperations.FindPaymentsByReference,
             body: null, idempotencyKey: null, ct);
 
         // A missing data array reads as an empty list rather than a failure. Null entries are
         // dropped as in ListActionsAsync.
-        return (Read<CheckoutComPaymentListWire>(response, operation).Data ?? [])
+        return (Read<CheckoutComPaymentListWire>(response, CheckoutComOperations.FindPaymentsByReference).Data ?? [])
             .OfType<CheckoutComPaymentWire>()
             .Select(payment => payment.ToDomain())
             .ToList();
@@ -315,13 +297,11 @@ internal sealed class CheckoutComApiClient : ICheckoutComApi
     public async Task<IReadOnlyList<CheckoutComDispute>> ListDisputesAsync(
         string paymentId, CancellationToken ct)
     {
-        const string operation = "list disputes";
-
         string response = await SendAsync(
-            HttpMethod.Get, CheckoutComEndpoints.DisputesOfPayment(paymentId), operation,
+            HttpMethod.Get, CheckoutComEndpoints.DisputesOfPayment(paymentId), CheckoutComOperations.ListDisputes,
             body: null, idempotencyKey: null, ct);
 
-        return (Read<CheckoutComDisputeListWire>(response, operation).Data ?? [])
+        return (Read<CheckoutComDisputeListWire>(response, CheckoutComOperations.ListDisputes).Data ?? [])
             .OfType<CheckoutComDisputeWire>()
             .Select(dispute => dispute.ToDomain())
             .ToList();
