@@ -55,7 +55,7 @@ public sealed class CheckoutComPaymentGateway : PaymentGatewayBase, IStoredCrede
         ILogger<CheckoutComPaymentGateway> logger,
         IHttpClientFactory httpClientFactory,
         IPluginStore store)
-        : this(configuration, logger, httpClientFactory.CreateClient("checkoutcom"), store, TimeProvider.System)
+        : this(configuration, logger, httpClientFactory.CreateClient(PluginId), store, TimeProvider.System)
     {
     }
 

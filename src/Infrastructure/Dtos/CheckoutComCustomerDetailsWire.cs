@@ -33,7 +33,7 @@ internal sealed record CheckoutComCustomerDetailsWire(
         // TryGetProperty throws on a non-object element, so the kind check must run first; absent
         // metadata and a JSON null both end at null.
         if (Metadata is { ValueKind: JsonValueKind.Object } metadata &&
-            metadata.TryGetProperty("clientReference", out var reference) &&
+            metadata.TryGetProperty(CheckoutComCreateCustomerRequestWire.ClientReferenceName, out var reference) &&
             reference.ValueKind == JsonValueKind.String)
         {
             // GetString throws on numbers and other kinds, so a non-string clientReference counts

@@ -52,7 +52,7 @@ internal sealed record CheckoutComPaymentWire(
         // Missing or null metadata, metadata that is not a JSON object, or metadata without the
         // savePaymentMethod key all mean no save was requested.
         if (Metadata is not { ValueKind: JsonValueKind.Object } metadata
-            || !metadata.TryGetProperty("savePaymentMethod", out var value))
+            || !metadata.TryGetProperty(CheckoutComPageMetadataWire.SavePaymentMethodName, out var value))
         {
             return false;
         }
