@@ -3,9 +3,9 @@ using System.Text.Json.Serialization;
 namespace Renrelia.Hostpanel.Plugins.CheckoutCom.Infrastructure.Dtos;
 
 /// <summary>
-/// The <c>customer</c> block embedded on <c>GET /payment-sessions/{ps_id}</c>:
+/// The <c>customer</c> block embedded on <c>GET /payments/{id}</c>:
 /// <code>{"id":"cus_..."}</code>
-/// — the Checkout customer the payment session belongs to.
+/// — the Checkout customer the payment belongs to.
 /// </summary>
 internal sealed record CheckoutComPaymentCustomerWire(
     [property: JsonPropertyName("id")] string Id);

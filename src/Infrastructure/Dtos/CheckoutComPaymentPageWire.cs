@@ -5,7 +5,7 @@ using Renrelia.Hostpanel.Plugins.CheckoutCom.Infrastructure.Serialization;
 namespace Renrelia.Hostpanel.Plugins.CheckoutCom.Infrastructure.Dtos;
 
 /// <summary>
-/// Wire representation of a Checkout.com Payment Page (SPEC §4.9).
+/// Wire representation of a Checkout.com Payment Page.
 /// </summary>
 internal sealed record CheckoutComPaymentPageWire(
     [property: JsonPropertyName("id")] string Id,
@@ -19,7 +19,7 @@ internal sealed record CheckoutComPaymentPageWire(
     [property: JsonPropertyName("reference")] string? Reference = null)
 {
     /// <summary>
-    /// Converts this wire DTO into the domain representation used by <c>BuildPaymentPageAsync</c>.
+    /// Converts this wire DTO into the domain representation used by <c>CreatePaymentPageAsync</c> and <c>GetPaymentPageAsync</c>.
     /// </summary>
     /// <returns>Domain payment page.</returns>
     public CheckoutComPaymentPage ToDomain()

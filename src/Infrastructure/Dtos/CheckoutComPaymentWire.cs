@@ -7,7 +7,7 @@ using Renrelia.Hostpanel.Plugins.CheckoutCom.Infrastructure.Serialization;
 namespace Renrelia.Hostpanel.Plugins.CheckoutCom.Infrastructure.Dtos;
 
 /// <summary>
-/// Wire representation of a Checkout.com payment detail payload (SPEC §4.4).
+/// Wire representation of a Checkout.com payment detail payload.
 /// </summary>
 internal sealed record CheckoutComPaymentWire(
     [property: JsonPropertyName("id")] string Id,
@@ -66,14 +66,14 @@ internal sealed record CheckoutComPaymentWire(
 }
 
 /// <summary>
-/// Refund request wire shape (SPEC §4.7).
+/// Refund request wire shape.
 /// </summary>
 internal sealed record CheckoutComRefundRequestWire(
     [property: JsonPropertyName("amount")] long Amount,
     [property: JsonPropertyName("reference")] string Reference);
 
 /// <summary>
-/// Refund acceptance wire shape (SPEC §10.9).
+/// Refund acceptance wire shape.
 /// </summary>
 internal sealed record CheckoutComRefundWire(
     [property: JsonPropertyName("action_id")] string? ActionId)
@@ -86,13 +86,13 @@ internal sealed record CheckoutComRefundWire(
 }
 
 /// <summary>
-/// Stored payment source card wire payload (SPEC §4.4).
+/// Stored payment source card wire payload.
 /// </summary>
 internal sealed record CheckoutComStoreCardCardWire(
     [property: JsonPropertyName("store_payment_details")] string? StorePaymentDetails);
 
 /// <summary>
-/// Stored payment source discriminator wire shape (SPEC §4.4).
+/// Stored payment source discriminator wire shape.
 /// </summary>
 internal sealed record CheckoutComStoreCardWire(
     [property: JsonPropertyName("card")] CheckoutComStoreCardCardWire Card)
@@ -103,7 +103,7 @@ internal sealed record CheckoutComStoreCardWire(
     private const string StoreEnabled = "enabled";
 
     /// <summary>
-    /// Creates the SPEC §4.7 request fragment that asks Checkout.com to store the customer's card.
+    /// Creates the request fragment that asks Checkout.com to store the customer's card.
     /// </summary>
     /// <returns>Store-card request wire payload.</returns>
     public static CheckoutComStoreCardWire Enabled() => new(new CheckoutComStoreCardCardWire(StoreEnabled));
